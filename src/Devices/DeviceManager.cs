@@ -333,7 +333,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             };
             var code = await TotpManager.SendAsync(
                         target: user.PhoneNumber,
-                        channel: TotpChannel.SMS,
+                        channel: TotpChannel.Sms,
                         purpose: GetPurposeName(device.Id, requestId),
                         lifespan: lifespan,
                         messageTemplate: codeTemplate,

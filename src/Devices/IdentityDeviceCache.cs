@@ -101,7 +101,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             return identityDevice;
         }
 
-        public async Task HandleEventAsync(EntityChangedEventData<Device> eventData)
+        public override async Task HandleEventAsync(EntityChangedEventData<Device> eventData)
         {
             // A newly created device has no stale cache entry yet, so creation needs no
             // invalidation. This also leaves any cached "not found" wrapper for the new key in

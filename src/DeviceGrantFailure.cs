@@ -1,0 +1,6 @@
+namespace Ixtetor.Galralin.IdentityDevice;
+
+public enum DeviceGrantFailure
+{
+    NotFound
+}

@@ -1,0 +1,8 @@
+namespace Ixtetor.Galralin.IdentityDevice.Devices;
+
+public enum DeviceActivationStatus
+{
+    Pending = 0,
+    Accepted,
+    Rejected
+}

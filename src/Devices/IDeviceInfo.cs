@@ -1,0 +1,6 @@
+namespace Ixtetor.Galralin.IdentityDevice.Devices;
+
+public interface IDeviceInfo
+{
+    string Id { get; }
+}

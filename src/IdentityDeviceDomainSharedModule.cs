@@ -1,0 +1,7 @@
+using Ixtetor.Galralin.Modularity;
+
+namespace Ixtetor.Galralin.IdentityDevice;
+
+public class IdentityDeviceDomainSharedModule : VcpModule
+{
+}

@@ -1,0 +1,1 @@
+Your activation code for {{ device.name }} is {{ code }}.

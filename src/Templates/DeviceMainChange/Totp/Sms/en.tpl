@@ -1,0 +1,1 @@
+Your code to make {{ device.name }} your main device is {{ code }}.
