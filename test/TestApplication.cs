@@ -2,7 +2,8 @@ using System.Text.RegularExpressions;
 using Ixtetor.Galralin;
 using Ixtetor.Galralin.Domain.Repositories;
 using Ixtetor.Galralin.Identity;
-using Ixtetor.Galralin.IdentityDevice;
+using Ixtetor.Galralin.EventBus.Distributed;
+using Ixtetor.Galralin.IdentityDevice.Devices;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -37,6 +38,14 @@ public sealed class TestApplication : IDisposable
         var user = await Get<IRepository<IdentityUser, Guid>>().InsertAsync(new IdentityUser(Guid.NewGuid(), phoneNumber));
         return user.Id;
     }
+
+    public Task<Device> CreateDeviceAsync(Guid userId, string deviceId, bool isActive = true, string name = "Test phone",
+                                          DeviceType type = DeviceType.Android, string apnToken = null)
+    {
+        return Get<DeviceManager>().CreateAsync(userId, deviceId, name, "Android 15", "Pixel", type, isActive, null, apnToken);
+    }
+
+    public List<string> SmsLines => _smsLog.Lines;
 
     /// <summary>The code in the last SMS sent to the number.</summary>
     public string LastCode(string phoneNumber = "+15550100")
@@ -73,4 +82,19 @@ public sealed class TestApplication : IDisposable
         {
         }
     }
+}
+
+/// <summary>Keeps the events of type T that reach the distributed event bus.</summary>
+public sealed class EventRecorder<T> : IDistributedEventHandler<T>
+{
+    public List<T> Events { get; } = new();
+
+    public Task HandleEventAsync(T eventData)
+    {
+        Events.Add(eventData);
+        return Task.CompletedTask;
+    }
+
+    public static Action<IServiceCollection> Register(EventRecorder<T> recorder) =>
+        services => services.AddSingleton<IDistributedEventHandler<T>>(recorder);
 }

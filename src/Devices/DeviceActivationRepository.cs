@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixtetor.Galralin.DependencyInjection;
@@ -53,7 +52,7 @@ public class DeviceActivationRepository : InMemoryRepository<DeviceActivation, G
         string sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0, CancellationToken cancellationToken = default)
     {
         var query = ApplyFilter(GetQueryable(), filterText, userId, deviceId, deviceName, deviceOs, deviceModel, deviceType, refId, status, fromDate, toDate);
-        return Task.FromResult(Page(query, sorting, maxResultCount, skipCount));
+        return Task.FromResult(query.ToPagedList(sorting, maxResultCount, skipCount));
     }
 
     public virtual Task<long> GetCountAsync(
@@ -73,7 +72,7 @@ public class DeviceActivationRepository : InMemoryRepository<DeviceActivation, G
         var query = GetQueryable()
             .Where(x => x.UserId == userId)
             .WhereIf(exceptIds != null, x => !exceptIds.Contains(x.Id));
-        return Task.FromResult(Page(query, null, maxResultCount, skipCount));
+        return Task.FromResult(query.ToPagedList(null, maxResultCount, skipCount));
     }
 
     public virtual Task<List<DeviceActivation>> GetListByUsersAsync(IEnumerable<Guid> userIds, CancellationToken cancellationToken = default)
@@ -101,17 +100,5 @@ public class DeviceActivationRepository : InMemoryRepository<DeviceActivation, G
             .WhereIf(status.HasValue, x => x.Status == status)
             .WhereIf(fromDate.HasValue, x => x.CreationTime >= fromDate)
             .WhereIf(toDate.HasValue, x => x.CreationTime <= toDate);
-    }
-
-    /// <summary>
-    /// Sorts by a column name with an optional " desc" (newest first by default), then pages.
-    /// </summary>
-    protected static List<DeviceActivation> Page(IQueryable<DeviceActivation> query, string sorting, int maxResultCount, int skipCount)
-    {
-        return query
-            .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(DeviceActivation.CreationTime) + " desc" : sorting)
-            .Skip(skipCount)
-            .Take(maxResultCount)
-            .ToList();
     }
 }

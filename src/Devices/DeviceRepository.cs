@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixtetor.Galralin.DependencyInjection;
@@ -44,7 +43,7 @@ public class DeviceRepository : InMemoryRepository<Device, Guid>, IDeviceReposit
         int maxResultCount = int.MaxValue, int skipCount = 0, CancellationToken cancellationToken = default)
     {
         var query = ApplyFilter(GetQueryable(), filterText, userId, deviceId, name, os, model, type, isActive, fromDate, toDate);
-        return Task.FromResult(Page(query, sorting, maxResultCount, skipCount));
+        return Task.FromResult(query.ToPagedList(sorting, maxResultCount, skipCount));
     }
 
     public virtual Task<long> GetCountAsync(
@@ -64,7 +63,7 @@ public class DeviceRepository : InMemoryRepository<Device, Guid>, IDeviceReposit
             .Where(x => x.UserId == userId)
             .WhereIf(isActive.HasValue, x => x.IsActive == isActive)
             .WhereIf(exceptIds != null, x => !exceptIds.Contains(x.Id));
-        return Task.FromResult(Page(query, sorting, maxResultCount, skipCount));
+        return Task.FromResult(query.ToPagedList(sorting, maxResultCount, skipCount));
     }
 
     public virtual Task<List<Device>> GetListByUsersAsync(IEnumerable<Guid> userIds, bool? isActive = null, CancellationToken cancellationToken = default)
@@ -120,17 +119,5 @@ public class DeviceRepository : InMemoryRepository<Device, Guid>, IDeviceReposit
             .WhereIf(isActive.HasValue, x => x.IsActive == isActive)
             .WhereIf(fromDate.HasValue, x => x.CreationTime >= fromDate)
             .WhereIf(toDate.HasValue, x => x.CreationTime <= toDate);
-    }
-
-    /// <summary>
-    /// Sorts by a column name with an optional " desc" (newest first by default), then pages.
-    /// </summary>
-    protected static List<Device> Page(IQueryable<Device> query, string sorting, int maxResultCount, int skipCount)
-    {
-        return query
-            .OrderBy(string.IsNullOrWhiteSpace(sorting) ? nameof(Device.CreationTime) + " desc" : sorting)
-            .Skip(skipCount)
-            .Take(maxResultCount)
-            .ToList();
     }
 }
