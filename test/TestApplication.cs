@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Ixtetor.Galralin;
 using Ixtetor.Galralin.Domain.Repositories;
 using Ixtetor.Galralin.Identity;
 using Ixtetor.Galralin.EventBus.Distributed;

@@ -2,7 +2,6 @@
 // caches, stored as JSON in the memory-backed distributed cache under a key per item type, and the entity
 // cache that drops an entry when its entity changes.
 using System.Text.Json;
-using Ixtetor.Galralin.Domain.Entities;
 using Ixtetor.Galralin.Domain.Entities.Auditing;
 using Ixtetor.Galralin.Domain.Entities.Events;
 using Ixtetor.Galralin.Domain.Repositories;

@@ -1,7 +1,6 @@
 // Stand-in for the application framework Ixtetor.Galralin, which no registry serves: modules and the
 // application that starts from one of them.
 using System.Reflection;
-using Ixtetor.Galralin.DependencyInjection;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
