@@ -61,19 +61,20 @@ namespace Ixtetor.Galralin.Domain.Repositories
         where TEntity : FullAuditedAggregateRoot<TKey>
     {
         private readonly IServiceProvider _serviceProvider;
-        private Dictionary<object, object> Rows => _serviceProvider.GetRequiredService<InMemoryDataStore>().Table(typeof(TEntity));
+        private readonly Dictionary<object, object> _rows;
 
         public InMemoryRepository(IServiceProvider serviceProvider)
         {
             _serviceProvider = serviceProvider;
+            _rows = serviceProvider.GetRequiredService<InMemoryDataStore>().Table(typeof(TEntity));
         }
 
         /// <summary>Copies of the stored rows, to query with LINQ.</summary>
         protected IQueryable<TEntity> GetQueryable()
         {
-            lock (Rows)
+            lock (_rows)
             {
-                return Rows.Values.Cast<TEntity>().Select(e => (TEntity)e.Copy()).ToList().AsQueryable();
+                return _rows.Values.Cast<TEntity>().Select(e => (TEntity)e.Copy()).ToList().AsQueryable();
             }
         }
 
@@ -84,13 +85,13 @@ namespace Ixtetor.Galralin.Domain.Repositories
                 withGuid.SetId(_serviceProvider.GetRequiredService<IGuidGenerator>().Create());
             }
             entity.CreationTime = _serviceProvider.GetRequiredService<IClock>().Now;
-            lock (Rows)
+            lock (_rows)
             {
-                if (Rows.ContainsKey(entity.Id))
+                if (_rows.ContainsKey(entity.Id))
                 {
                     throw new InvalidOperationException($"{typeof(TEntity).Name} {entity.Id} is already stored.");
                 }
-                Rows[entity.Id] = entity.Copy();
+                _rows[entity.Id] = entity.Copy();
             }
             await PublishAsync(new EntityCreatedEventData<TEntity>(entity), entity).ConfigureAwait(false);
             return entity;
@@ -99,9 +100,9 @@ namespace Ixtetor.Galralin.Domain.Repositories
         /// <summary>Refuses an entity whose concurrency stamp is not the stored one, and gives it a new stamp.</summary>
         public virtual async Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
-            lock (Rows)
+            lock (_rows)
             {
-                if (!Rows.TryGetValue(entity.Id, out var stored))
+                if (!_rows.TryGetValue(entity.Id, out var stored))
                 {
                     throw new EntityNotFoundException(typeof(TEntity), entity.Id);
                 }
@@ -110,7 +111,7 @@ namespace Ixtetor.Galralin.Domain.Repositories
                     throw new VcpDbConcurrencyException($"{typeof(TEntity).Name} {entity.Id} was changed since it was read.");
                 }
                 entity.ConcurrencyStamp = Guid.NewGuid().ToString("N");
-                Rows[entity.Id] = entity.Copy();
+                _rows[entity.Id] = entity.Copy();
             }
             await PublishAsync(new EntityUpdatedEventData<TEntity>(entity), entity).ConfigureAwait(false);
             return entity;
@@ -132,9 +133,9 @@ namespace Ixtetor.Galralin.Domain.Repositories
 
         public virtual Task<TEntity> FindAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
         {
-            lock (Rows)
+            lock (_rows)
             {
-                return Task.FromResult(Rows.TryGetValue(id, out var stored) ? (TEntity)((TEntity)stored).Copy() : null);
+                return Task.FromResult(_rows.TryGetValue(id, out var stored) ? (TEntity)((TEntity)stored).Copy() : null);
             }
         }
 
