@@ -22,22 +22,17 @@ namespace Ixtetor.Galralin.ObjectMapping
     /// <summary>Builds the application's AutoMapper configuration from the profiles the modules added.</summary>
     public class AutoMapperAccessor
     {
-        private readonly Lazy<IMapper> _mapper;
-
-        public IMapper Mapper => _mapper.Value;
+        public IMapper Mapper { get; }
 
         public AutoMapperAccessor(IOptions<AutoMapper.VcpAutoMapperOptions> options)
         {
-            _mapper = new Lazy<IMapper>(() =>
+            var profiles = options.Value.Profiles.Select(p => (Profile)Activator.CreateInstance(p.ProfileType)).ToList();
+            var configuration = new MapperConfiguration(cfg => profiles.ForEach(cfg.AddProfile));
+            foreach (var profile in profiles.Where((_, i) => options.Value.Profiles[i].Validate))
             {
-                var profiles = options.Value.Profiles.Select(p => (Profile)Activator.CreateInstance(p.ProfileType)).ToList();
-                var configuration = new MapperConfiguration(cfg => profiles.ForEach(cfg.AddProfile));
-                foreach (var profile in profiles.Where((_, i) => options.Value.Profiles[i].Validate))
-                {
-                    configuration.Internal().AssertConfigurationIsValid(profile.ProfileName);
-                }
-                return configuration.CreateMapper();
-            });
+                configuration.Internal().AssertConfigurationIsValid(profile.ProfileName);
+            }
+            Mapper = configuration.CreateMapper();
         }
     }
 
@@ -89,7 +84,7 @@ namespace Ixtetor.Galralin.AutoMapper
 
         public override void OnApplicationInitialization(IServiceProvider serviceProvider)
         {
-            _ = serviceProvider.GetRequiredService<AutoMapperAccessor>().Mapper;
+            serviceProvider.GetRequiredService<AutoMapperAccessor>();
         }
     }
 
