@@ -27,12 +27,13 @@ public class IdentityDeviceManagerTests
     }
 
     [Fact]
-    public async Task Cached_lookups_see_a_device_change_by_id_and_by_user_and_device_id()
+    public async Task Cached_lookups_see_a_device_created_or_changed_by_id_and_by_user_and_device_id()
     {
         using var app = new TestApplication();
         var userId = await app.AddUserAsync();
-        var device = await app.CreateDeviceAsync(userId, "cached-device-001");
         var manager = app.Get<IIdentityDeviceManager>();
+        Assert.Null(await manager.FindAsync(userId, "cached-device-001"));
+        var device = await app.CreateDeviceAsync(userId, "cached-device-001");
         Assert.Equal("cached-device-001", (await manager.GetAsync(device.Id)).DeviceId);
         Assert.NotNull(await manager.FindAsync(device.Id));
         Assert.NotNull(await manager.FindAsync(userId, "cached-device-001"));

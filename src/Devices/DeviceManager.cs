@@ -138,6 +138,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
         public virtual async Task SetMainAsync(Guid userId, Guid id, Guid requestId, string code, string concurrencyStamp = null)
         {
             var device = await GetDeviceAsync(userId, id, true).ConfigureAwait(false);
+            device.SetConcurrencyStampIfNotNull(concurrencyStamp);
             var result = await ValidateAsync(device, requestId, code).ConfigureAwait(false);
             if (!result)
             {
@@ -349,7 +350,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
         protected virtual async Task<(IdentityUser, string)> GetUserStaticOtpAsync(Guid userId)
         {
             var user = await UserManager.GetByIdAsync(userId).ConfigureAwait(false);
-            if (Options.MainDevice.StaticOtp?.TryGetValue(user.PhoneNumber, out string savedCode) == true)
+            if (user.PhoneNumber != null && Options.MainDevice.StaticOtp?.TryGetValue(user.PhoneNumber, out string savedCode) == true)
             {
                 return (user, savedCode);
             }

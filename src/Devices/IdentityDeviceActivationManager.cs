@@ -5,6 +5,7 @@ using IxtetorCore.Vcp.Totp;
 using Ixtetor.Galralin.Caching;
 using Ixtetor.Galralin.Data;
 using Ixtetor.Galralin.DependencyInjection;
+using Ixtetor.Galralin.Domain.Entities;
 using Ixtetor.Galralin.Domain.Repositories;
 using Ixtetor.Galralin.Identity;
 using Ixtetor.Galralin.ObjectMapping;
@@ -122,7 +123,7 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
         // creation and deactivation commit or roll back together, independent of any outer unit.
         using (var uow = UnitOfWorkManager.Begin(true))
         {
-            var activation = await DeviceActivationRepository.FindAsync(userId, deviceId).ConfigureAwait(false);
+            var activation = await DeviceActivationRepository.GetAsync(userId, deviceId).ConfigureAwait(false);
             device = await AcceptAsync(activation, code, deactivateOthers).ConfigureAwait(false);
 
             await uow.CompleteAsync().ConfigureAwait(false);
@@ -141,7 +142,9 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
 
         using (var uow = UnitOfWorkManager.Begin(true))
         {
-            var activation = await DeviceActivationRepository.FindByRefIdAsync(refId).ConfigureAwait(false);
+            var activation = await DeviceActivationRepository.FindByRefIdAsync(refId).ConfigureAwait(false)
+                             ?? throw new EntityNotFoundException(typeof(DeviceActivation), refId);
+            await CheckEnabledAsync(activation.UserId).ConfigureAwait(false);
             // The device id is checked only when supplied; without it, the reference id and code
             // alone are enough to accept.
             if (deviceId is not null && activation.DeviceId != deviceId)
@@ -162,7 +165,7 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
         Check.NotNullOrWhiteSpace(deviceId, nameof(deviceId));
         using (var uow = UnitOfWorkManager.Begin(true))
         {
-            var activation = await DeviceActivationRepository.FindAsync(userId, deviceId).ConfigureAwait(false);
+            var activation = await DeviceActivationRepository.GetAsync(userId, deviceId).ConfigureAwait(false);
             activation.SetRejected();
             await DeviceActivationRepository.UpdateAsync(activation).ConfigureAwait(false);
 
@@ -262,7 +265,7 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
         var user = await UserManager.GetByIdAsync(userId).ConfigureAwait(false);
         // The fixed-code table is keyed by the user's phone number, so every account sharing a
         // listed number gets the same code; a null table means no user has one.
-        if (Options.Activation.StaticOtp?.TryGetValue(user.PhoneNumber, out savedCode) == true)
+        if (user.PhoneNumber is not null && Options.Activation.StaticOtp?.TryGetValue(user.PhoneNumber, out savedCode) == true)
         {
             return (user, savedCode);
         }

@@ -103,11 +103,12 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
 
         public override async Task HandleEventAsync(EntityChangedEventData<Device> eventData)
         {
-            // A newly created device has no stale cache entry yet, so creation needs no
-            // invalidation. This also leaves any cached "not found" wrapper for the new key in
-            // place.
+            // A newly created device has no stale entry by id, but a "not found" wrapper may be
+            // cached for its user and device id, and must go.
             if (eventData is EntityCreatedEventData<Device>)
             {
+                await CacheByKey.RemoveAsync(IdentityDeviceCacheItem.GetCacheKey(eventData.Entity.UserId, eventData.Entity.DeviceId))
+                    .ConfigureAwait(false);
                 return;
             }
 

@@ -7,12 +7,12 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
     public class IdentityDeviceLockoutCacheItem
     {
         /// <summary>
-        /// Only the device id forms the key, so lockout state is shared across all users of the
-        /// same device. userId is ignored.
+        /// The device id and the user id form the key, so each device and user pair has its own
+        /// lockout state.
         /// </summary>
         public static string GetCacheKey(string deviceId, Guid? userId)
         {
-            return $"device-lockout-{deviceId.ToMd5()}";
+            return $"device-lockout-{deviceId.ToMd5()}-{userId}";
         }
 
         public virtual DateTimeOffset? LockoutEnd { get; set; }
