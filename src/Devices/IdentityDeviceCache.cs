@@ -103,16 +103,8 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
 
         public override async Task HandleEventAsync(EntityChangedEventData<Device> eventData)
         {
-            // A newly created device has no stale entry by id, but a "not found" wrapper may be
-            // cached for its user and device id, and must go.
-            if (eventData is EntityCreatedEventData<Device>)
-            {
-                await CacheByKey.RemoveAsync(IdentityDeviceCacheItem.GetCacheKey(eventData.Entity.UserId, eventData.Entity.DeviceId))
-                    .ConfigureAwait(false);
-                return;
-            }
-
-         
+            // Creation is handled too: a "not found" wrapper may be cached for the new device's
+            // user and device id.
             // Removal happens immediately and, inside a unit of work, again through it. A read
             // during the transaction could refill the cache with old data, and the second removal
             // clears that too.
