@@ -8,6 +8,7 @@ using Ixtetor.Galralin.DependencyInjection;
 using Ixtetor.Galralin.Domain.Entities;
 using Ixtetor.Galralin.Domain.Repositories;
 using Ixtetor.Galralin.Identity;
+using Ixtetor.Galralin.IdentityDevice.Settings;
 using Ixtetor.Galralin.ObjectMapping;
 using Ixtetor.Galralin.Settings;
 using Ixtetor.Galralin.Uow;
@@ -57,7 +58,7 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
 
     protected virtual async Task CheckMaxDeviceCountAsync(Guid userId)
     {
-        int maxDeviceCount = await SettingProvider.GetAsync<int>("IdentityDevice.MaxDeviceCount").ConfigureAwait(false);
+        int maxDeviceCount = await SettingProvider.GetAsync<int>(IdentityDeviceSettings.Devices.MaxDeviceCount).ConfigureAwait(false);
         // Zero or a negative setting disables the limit, and so does a missing setting, which
         // reads as 0.
         if (maxDeviceCount <= 0)
@@ -76,7 +77,7 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
 
     protected virtual async Task CheckMaxPairedUserCountAsync(string deviceId)
     {
-        int maxUserCount = await SettingProvider.GetAsync<int>("IdentityDevice.MaxPairedUserCount").ConfigureAwait(false);
+        int maxUserCount = await SettingProvider.GetAsync<int>(IdentityDeviceSettings.MaxPairedUserCount).ConfigureAwait(false);
         if (maxUserCount <= 0)
         {
             return;
