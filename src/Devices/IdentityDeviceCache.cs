@@ -86,8 +86,8 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
                     {
                         Repository.EnableTracking();
                     }
-                    var item = await dbGetter().ConfigureAwait(false);
-                    return MapToCacheItem(item);
+                    var entity = await dbGetter().ConfigureAwait(false);
+                    return MapToCacheItem(entity);
                 }
             ).ConfigureAwait(false);
 

@@ -40,7 +40,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             var device = await DeviceRepository.FindAsync(userId, deviceId).ConfigureAwait(false);
             if (device == null)
             {
-                return DeviceGrantResult.Failed(Ixtetor.Galralin.IdentityDevice.DeviceGrantFailure.NotFound);
+                return DeviceGrantResult.Failed(DeviceGrantFailure.NotFound);
             }
             // Recording the access is a write on every check. Callers that only query should pass
             // false to avoid updates.

@@ -37,11 +37,11 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             // The repository and unit of work come from a fresh scope, so they are disposed when
             // the job ends.
             using var scope = _serviceProvider.CreateScope();
-            var _deviceRepository = scope.ServiceProvider.GetRequiredService<IDeviceRepository>();
+            var deviceRepository = scope.ServiceProvider.GetRequiredService<IDeviceRepository>();
             var unitOfWorkManager = scope.ServiceProvider.GetRequiredService<IUnitOfWorkManager>();
             using var uow = unitOfWorkManager.Begin(requiresNew: false);
 
-            var devices = await _deviceRepository.GetByDeviceIdAsync(oldId, includeDetails: false).ConfigureAwait(false);
+            var devices = await deviceRepository.GetByDeviceIdAsync(oldId, includeDetails: false).ConfigureAwait(false);
             foreach (var device in devices)
             {
                 // Rows that already hold the new id are skipped, so running the job again changes
@@ -50,7 +50,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
                 {
                     device.DeviceId = args.Device.Id;
                     // autoSave false means the changes are saved together by CompleteAsync.
-                    await _deviceRepository.UpdateAsync(device, autoSave: false).ConfigureAwait(false);
+                    await deviceRepository.UpdateAsync(device, autoSave: false).ConfigureAwait(false);
                 }
             }
             await uow.CompleteAsync().ConfigureAwait(false);
