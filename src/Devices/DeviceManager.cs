@@ -45,10 +45,10 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             // Operator precedence groups this as (Activation?.CountingNotActive ?? false) ? null :
             // true, so counting inactive devices passes a null filter and otherwise only active
             // devices are counted.
-            bool? countingNotActive = Options.Activation?.CountingNotActive ?? false ? null : true;
+            bool? isActive = Options.Activation?.CountingNotActive ?? false ? null : true;
             var count = await _deviceRepository.GetCountAsync(
                 userId: userId,
-                isActive: countingNotActive
+                isActive: isActive
                 ).ConfigureAwait(false);
             // The repository count is narrowed to int; a count above int.MaxValue would not fit.
             return (int)count;
@@ -56,10 +56,10 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
 
         public virtual async Task<int> GetUserCountByDeviceAsync(string deviceId)
         {
-            bool? countingNotActive = Options.Activation?.CountingNotActive ?? false ? null : true;
+            bool? isActive = Options.Activation?.CountingNotActive ?? false ? null : true;
             var count = await _deviceRepository.GetCountAsync(
                   deviceId: deviceId,
-                  isActive: countingNotActive
+                  isActive: isActive
                   ).ConfigureAwait(false);
             return (int)count;
         }
@@ -122,9 +122,8 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
 
             var requestId = Guid.NewGuid();
             var deviceEto = ObjectMapper.Map<Device, DeviceEto>(device);
-            // The returned code is not used; the caller must send it back to SetMainAsync with the
-            // same requestId.
-            var code = await SendAsync(userId, requestId, deviceEto).ConfigureAwait(false);
+            // The caller must send the code back to SetMainAsync with the same requestId.
+            await SendAsync(userId, requestId, deviceEto).ConfigureAwait(false);
             Logger.LogDebug("Device main chage request: userId: {userId}, requestId: {requestId}, device: {@device} ", userId, requestId, deviceEto);
 
             // The concurrency stamp is returned so the caller can pass it back when confirming.
@@ -173,7 +172,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             {
                 // If several devices were marked main, only the last one seen is reported as
                 // OldDevice, but all of them are cleared.
-                if (d.IsMain == true)
+                if (d.IsMain)
                 {
                     oldMain = d;
                 }
@@ -275,7 +274,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
         /// Deactivates every active device of the user except those matching predicate; with no
         /// predicate all of them are deactivated.
         /// </summary>
-        public virtual async Task DeactivateAllExceptAsync(Guid userId, System.Func<Device, bool> predicate = null)
+        public virtual async Task DeactivateAllExceptAsync(Guid userId, Func<Device, bool> predicate = null)
         {
             var devices = await _deviceRepository.GetListByUserAsync(
                 userId,

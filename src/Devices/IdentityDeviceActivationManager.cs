@@ -47,9 +47,8 @@ public class IdentityDeviceActivationManager : IdentityDeviceDomainService, IIde
         string refId = $"{GuidGenerator.Create():N}";
         var activation = await DeviceActivationRepository.InsertAsync(new DeviceActivation(userId, refId, device))
                                                          .ConfigureAwait(false);
-        // The returned code is either the fixed test code or the sent code; it is only held
-        // locally and is not logged or returned to the caller.
-        string code = await SendAsync(userId, refId, device).ConfigureAwait(false);
+        // The code, fixed or sent, is neither logged nor returned to the caller.
+        await SendAsync(userId, refId, device).ConfigureAwait(false);
 
         Logger.LogDebug("Register device: userId: {userId}, refId: {refId}, device: {@device} ", userId, refId, device);
 
