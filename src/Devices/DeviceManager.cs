@@ -331,7 +331,7 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
             var parameters = new Dictionary<string, object> {
                 { "device", device },
             };
-            var code = await TotpManager.SendAsync(
+            return await TotpManager.SendAsync(
                         target: user.PhoneNumber,
                         channel: TotpChannel.Sms,
                         purpose: GetPurposeName(device.Id, requestId),
@@ -339,7 +339,6 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
                         messageTemplate: codeTemplate,
                         messageParameters: parameters
                     ).ConfigureAwait(false);
-            return code;
         }
 
         /// <summary>

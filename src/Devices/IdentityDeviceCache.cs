@@ -96,9 +96,8 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
 
         protected virtual async Task<Device> FindFromDbAsync(Guid userId, string deviceId)
         {
-            var identityDevice = await DeviceRepository.FindAsync(userId,deviceId)
+            return await DeviceRepository.FindAsync(userId,deviceId)
                             .ConfigureAwait(false);
-            return identityDevice;
         }
 
         public override async Task HandleEventAsync(EntityChangedEventData<Device> eventData)
