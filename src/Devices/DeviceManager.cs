@@ -326,8 +326,6 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
                 // With a static code nothing is sent; the configured code is returned as is.
                 return savedCode;
             }
-            var lifespan = Options.MainDevice.Lifespan;
-            var codeTemplate = Options.MainDevice.CodeTemplate;
             var parameters = new Dictionary<string, object> {
                 { "device", device },
             };
@@ -335,8 +333,8 @@ namespace Ixtetor.Galralin.IdentityDevice.Devices
                         target: user.PhoneNumber,
                         channel: TotpChannel.Sms,
                         purpose: GetPurposeName(device.Id, requestId),
-                        lifespan: lifespan,
-                        messageTemplate: codeTemplate,
+                        lifespan: Options.MainDevice.Lifespan,
+                        messageTemplate: Options.MainDevice.CodeTemplate,
                         messageParameters: parameters
                     ).ConfigureAwait(false);
         }
